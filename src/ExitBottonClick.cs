@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class ExitBottonClick : MonoBehaviour
+{
+    public void Click()
+    {
+        Application.Quit();
+    }
+}
