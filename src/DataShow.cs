@@ -159,7 +159,7 @@ public class DataShow : MonoBehaviour
             Imgproc.blur(srcMat, srcMat, new Size(3, 3), new Point(-1, -1), 1);
             // 保留下去很多噪点，计算特征点，由需要将图像放大
             Imgcodecs.imwrite("D://src6.png", srcMat);
-            Imgproc.resize(srcMat, srcMat, new Size(GlobalData.Col * GlobalData.BlurRatio, GlobalData.Row * GlobalData.BlurRatio), 0.0, 0.0, Imgproc.INTER_CUBIC | Imgproc.WARP_FILL_OUTLIERS);
+            Imgproc.resize(srcMat, srcMat, new Size(GlobalData.Col * GlobalData.BlurRatio, GlobalData.Row * GlobalData.BlurRatio), 0.0, 0.0, Imgproc.INTER_CUBIC);
 
             // 图像分割（过滤掉不超过val的特征点）
             Imgproc.threshold(srcMat, tmp2Mat, val, 255, 0);

@@ -33,7 +33,7 @@ public class DataStorage : MonoBehaviour
     private float _stopTimeCounter;
     private long _frameCount;
 
-    private const string FILE_NAME_REG = @"[^\s\\/:\*\?\""<>\|](\x20|[^\s\\/:\*\?\""<>\|])*[^\s\\/:\*\?\""<>\|\.]$";
+    private const string FILE_NAME_REG = @"^[^\s\\/:\*\?\""<>\|](\x20|[^\s\\/:\*\?\""<>\|])*[^\s\\/:\*\?\""<>\|\.]$";
     private readonly Queue<string> valueQueue = new Queue<string>();
     private readonly StringBuilder _stringBuilderCache = new StringBuilder(4096);
 

@@ -105,7 +105,7 @@ namespace OpenCVForUnity.ImgprocModule
 
     public static class Imgproc
     {
-        public const int INTER_NEAREST = 0, INTER_CUBIC = 2, WARP_FILL_OUTLIERS = 8;
+        public const int INTER_NEAREST = 0, INTER_CUBIC = 2;
         public const int RETR_EXTERNAL = 0, CHAIN_APPROX_NONE = 1, COLOR_BGR2RGB = 4;
 
         public static void resize(Mat src, Mat dst, Size dsize, double fx, double fy, int interpolation)

@@ -1,0 +1,123 @@
+using System.IO;
+using OpenCvSharp;
+using Xunit;
+
+public class DisplayTests
+{
+    [Fact]
+    public void DisplaySettingsSetTheRangeColourMapBorderBlurAndCentroid()
+    {
+        using (var session = new Session())
+        {
+            session.Run("slide MinLimit 50", "slide MinLimit NaN");
+            Assert.Equal(50, GlobalData.ImgMin);
+            Assert.Contains("MinLimit: value 50", session.Show());
+            session.Run("slide MaxLimit 10");
+            Assert.Equal(new[] { 9f, 10f }, new[] { GlobalData.ImgMin, GlobalData.ImgMax });
+            session.Run("slide MaxLimit 140", "slide MinLimit 0");
+            var colorMaps = new[] { ColormapTypes.Jet, ColormapTypes.Hot, ColormapTypes.Hsv, ColormapTypes.Pink, ColormapTypes.Bone };
+            for (int i = 0; i < colorMaps.Length; i++)
+            {
+                session.Run($"select ColorMapDropDown {i}");
+                Assert.Equal((int)colorMaps[i], GlobalData.ColorType);
+            }
+            session.Run("slide WidthSlider 0.5", "slide HeightSlider 0.8", "select BlurSelector 2", "select CenteriodSelector 2");
+            Assert.Equal(new[] { 0.25f, 0.1f }, new[] { GlobalData.BoardWidthRatio, GlobalData.BoardHeightRatio }, new FloatComparer());
+            Assert.Equal(4, GlobalData.BlurRatio);
+            Assert.Equal(new[] { false, true }, new[] { GlobalData.ShowCenteriod, GlobalData.ShowShapeCenter });
+            session.Run("slide WidthSlider 0.9", "slide HeightSlider 0.9", "select BlurSelector 0", "click GuideButton");
+            Assert.Contains("[window] GuideInfo opened", session.Output);
+        }
+    }
+
+    // 2x2 cells: 140 (the max) at row 0, col 0, 70 elsewhere, shown in JET.
+    private static Session ShowKnownData()
+    {
+        var session = new Session();
+        session.Run("select ColorMapDropDown 0");
+        GlobalData.Row = GlobalData.Col = 2;
+        GlobalData.data = new[] { 140, 70, 70, 70 };
+        GlobalData.IsDataRefresh = true;
+        session.Run("wait 0.2");
+        return session;
+    }
+
+    private static Vec3b Screenshot(Session session, string file, out Mat image)
+    {
+        session.Run($"screenshot {file}");
+        image = Cv2.ImRead(file);
+        return image.At<Vec3b>(0, 0);
+    }
+
+    private static Vec3b Jet(byte value)
+    {
+        using (var mat = new Mat(1, 1, MatType.CV_8UC1, new Scalar(value)))
+        using (var colour = new Mat())
+        {
+            Cv2.ApplyColorMap(mat, colour, ColormapTypes.Jet);
+            return colour.At<Vec3b>(0, 0);
+        }
+    }
+
+    [Fact, Trait("Category", "OpenCV")]
+    public void HeatMapShowsTheCellsFlippedInTheColourMapWithBorderAndFrame()
+    {
+        using (var session = ShowKnownData())
+        {
+            Screenshot(session, Path.GetTempFileName() + ".png", out var image);
+            GlobalData.IsDataRefresh = false;
+            // The border is 26 px (5% of 512), the frame is white, and the cells are flipped both ways.
+            Assert.Equal(Jet(0), image.At<Vec3b>(10, 10));
+            Assert.Equal(new Vec3b(255, 255, 255), image.At<Vec3b>(200, 26));
+            Assert.Equal(Jet(255), image.At<Vec3b>(370, 370));
+            Assert.Equal(Jet(127), image.At<Vec3b>(140, 140));
+        }
+    }
+
+    [Fact, Trait("Category", "OpenCV")]
+    public void BlurModesChangeTheImage()
+    {
+        using (var session = ShowKnownData())
+        {
+            Screenshot(session, Path.GetTempFileName() + ".png", out var sharp);
+            foreach (var mode in new[] { 1, 2 })
+            {
+                session.Run($"select BlurSelector {mode}", "wait 0.2");
+                Screenshot(session, Path.GetTempFileName() + ".png", out var blurred);
+                Assert.NotEqual(0, Cv2.Norm(sharp, blurred));
+            }
+            session.Run("select BlurSelector 0");
+            GlobalData.IsDataRefresh = false;
+            Assert.DoesNotContain("Exception", session.Output);
+        }
+    }
+
+    [Fact, Trait("Category", "OpenCV")]
+    public void ValueTipFollowsTheMouseAndClickedCellsArePlotted()
+    {
+        using (var session = ShowKnownData())
+        {
+            GlobalData.PlotQueueCapacity = 5;
+            session.Run("mouse 545 495", "wait 0.1");
+            Assert.Matches(@"ValueTip: position \(-115, 115\).*\n\s+ValueText: ""\d+\.\d\dV""", session.Show());
+            session.Run("click Heatmap", "wait 0.5");
+            Assert.Contains("Point1 on, 5 points, last 1.4;", session.Show());
+            session.Run("click Heatmap");
+            Assert.Contains("Point1 off", session.Show());
+            foreach (var cell in new[] { "545 495", "774 495", "545 266", "774 266" })
+                session.Run($"mouse {cell}", "wait 0.1", "click Heatmap");
+            Assert.Matches("Point1 on.*Point2 on.*Point3 on", session.Show());
+            Assert.Equal(3, GlobalData.PlotPos.Count);
+            session.Run("mouse 0 0", "wait 0.1");
+            Assert.Contains("ValueTip [hidden]", session.Show());
+            GlobalData.IsDataRefresh = false;
+            GlobalData.PlotQueueCapacity = 50;
+        }
+    }
+
+    private class FloatComparer : System.Collections.Generic.IEqualityComparer<float>
+    {
+        public bool Equals(float a, float b) => System.Math.Abs(a - b) < 1e-5;
+        public int GetHashCode(float value) => 0;
+    }
+}
