@@ -43,7 +43,7 @@ public static class Scene
         heatmap.texture = new Texture2D(512, 512, TextureFormat.RGB24, false);
         heatmap.color = new Color(1, 1, 1, 0);
         heatmap.gameObject.AddComponent<Button>().onClick.AddListener(dataShow.OnImageClick);
-        var tipsArea = heatmap.GetComponentInChildren<RectTransform>();
+        var tipsArea = (RectTransform)heatmap.transform;
         tipsArea.position = new Vector2(660, 380);
         tipsArea.rect = new Rect(-256, -256, 512, 512);
         var valueTip = new GameObject("ValueTip");

@@ -96,7 +96,7 @@ namespace UnityEngine
         public int width, height;
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { FullScreenWindow, Windowed }
 
     public static class Debug
     {

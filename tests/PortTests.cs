@@ -138,8 +138,8 @@ public class PortTests
         GlobalData.ProtocolBitset = 8;
         GlobalData.HeadLen = 6;
         var decoded = new List<int[]>();
-        UnityEngine.Events.UnityAction record = () => decoded.Add(GlobalData.data.Take(6).ToArray());
-        GlobalFunc.OnReceivedData += record.Invoke;
+        Action record = () => decoded.Add(GlobalData.data.Take(6).ToArray());
+        GlobalFunc.OnReceivedData += record;
         var buffer = GlobalData.portBuffer;
         buffer.Clear();
         buffer.WriteBuffer(new byte[buffer.Buffer.Length - 20], 0, buffer.Buffer.Length - 20);
@@ -168,7 +168,7 @@ public class PortTests
         {
             thread.Abort();
             thread.Join();
-            GlobalFunc.OnReceivedData -= record.Invoke;
+            GlobalFunc.OnReceivedData -= record;
             GlobalFunc.ClearAbortMessage();
         }
     }
