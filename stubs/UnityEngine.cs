@@ -218,7 +218,7 @@ namespace UnityEngine
         public Rect rect;
 
         internal override string State =>
-            anchoredPosition.x == 0 && anchoredPosition.y == 0 && offsetMin.x == 0 && offsetMin.y == 0 && offsetMax.x == 0 && offsetMax.y == 0
+            new[] { anchoredPosition, offsetMin, offsetMax }.All(v => v.Equals(Vector2.zero))
                 ? null : $"position {anchoredPosition}, offsets {offsetMin} {offsetMax}";
     }
 
@@ -321,7 +321,7 @@ namespace UnityEngine
             }
             catch (Exception ex)
             {
-                Debug.LogException(ex is TargetInvocationException ? ex.InnerException : ex);
+                Debug.LogException(ex);
             }
         }
 

@@ -42,11 +42,11 @@ public class DisplayTests
         return session;
     }
 
-    private static Vec3b Screenshot(Session session, string file, out Mat image)
+    private static Mat Screenshot(Session session)
     {
+        var file = Path.GetTempFileName() + ".png";
         session.Run($"screenshot {file}");
-        image = Cv2.ImRead(file);
-        return image.At<Vec3b>(0, 0);
+        return Cv2.ImRead(file);
     }
 
     private static Vec3b Jet(byte value)
@@ -64,7 +64,7 @@ public class DisplayTests
     {
         using (var session = ShowKnownData())
         {
-            Screenshot(session, Path.GetTempFileName() + ".png", out var image);
+            var image = Screenshot(session);
             GlobalData.IsDataRefresh = false;
             // The border is 26 px (5% of 512), the frame is white, and the cells are flipped both ways.
             Assert.Equal(Jet(0), image.At<Vec3b>(10, 10));
@@ -79,11 +79,11 @@ public class DisplayTests
     {
         using (var session = ShowKnownData())
         {
-            Screenshot(session, Path.GetTempFileName() + ".png", out var sharp);
+            var sharp = Screenshot(session);
             foreach (var mode in new[] { 1, 2 })
             {
                 session.Run($"select BlurSelector {mode}", "wait 0.2");
-                Screenshot(session, Path.GetTempFileName() + ".png", out var blurred);
+                var blurred = Screenshot(session);
                 Assert.NotEqual(0, Cv2.Norm(sharp, blurred));
             }
             session.Run("select BlurSelector 0");
