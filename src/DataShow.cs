@@ -103,7 +103,7 @@ public class DataShow : MonoBehaviour
         srcMat = SensorData2Mat(GlobalData.data, GlobalData.Row, GlobalData.Col);
         // 图片旋转以手指视为正前方
         Core.flip(srcMat, srcMat, -1);
-        tmpMat = srcMat;
+        tmpMat = srcMat.clone();
         Imgcodecs.imwrite("D://src1.png", srcMat);
         // // 将数值均衡成0-255之间可显示的数值
         for (var i = 0; i < srcMat.width(); i++)
@@ -115,6 +115,7 @@ public class DataShow : MonoBehaviour
                 srcMat.put(j, i, val);
             }
         }
+        srcMat.convertTo(srcMat, CvType.CV_8UC1);
         Imgcodecs.imwrite("D://src2.png", srcMat);
         if (GlobalData.BlurRatio == 2)
         {
@@ -273,7 +274,7 @@ public class DataShow : MonoBehaviour
     /// <returns></returns>
     public Mat SensorData2Mat(int[] data, int height, int width)
     {
-        Mat mat = Mat.zeros(height, width, CvType.CV_8UC1);
+        Mat mat = Mat.zeros(height, width, CvType.CV_32SC1);
         if (height * width > data.Length || height * width == 0)
         {
             return null;
@@ -318,15 +319,17 @@ public class DataShow : MonoBehaviour
         uiPos.y = TipsArea.rect.height/2 - uiPos.y;
         if(uiPos.x>0 && uiPos.x<TipsArea.rect.width){
             if(uiPos.y>0 && uiPos.y<TipsArea.rect.height){
-                uiPos.x = uiPos.x/TipsArea.rect.width*tmpMat.cols();
-                uiPos.y = uiPos.y/TipsArea.rect.height*tmpMat.rows();
-                
-                float val = (float)tmpMat.get(tmpMat.height() - Mathf.FloorToInt(uiPos.y)-1,Mathf.FloorToInt(uiPos.x))[0]/100;
-                ValueTip.SetActive(true);
-                ValueTip.GetComponent<RectTransform>().anchoredPosition = screenPos;
-                ValueTip.GetComponentInChildren<TextMeshProUGUI>().text = val.ToString("F2")+"V";
-                _clickAvailable = true;
-                return;
+                // 换算成格子坐标(行列), 边框上的点落在格子范围之外
+                uiPos.x = (uiPos.x/TipsArea.rect.width*win.texture.width - boardWidth)*tmpMat.cols()/block.width;
+                uiPos.y = (uiPos.y/TipsArea.rect.height*win.texture.height - boardHeight)*tmpMat.rows()/block.height;
+                if(uiPos.x>=0 && uiPos.x<tmpMat.cols() && uiPos.y>=0 && uiPos.y<tmpMat.rows()){
+                    float val = (float)tmpMat.get(Mathf.FloorToInt(uiPos.y),Mathf.FloorToInt(uiPos.x))[0]/100;
+                    ValueTip.SetActive(true);
+                    ValueTip.GetComponent<RectTransform>().anchoredPosition = screenPos;
+                    ValueTip.GetComponentInChildren<TextMeshProUGUI>().text = val.ToString("F2")+"V";
+                    _clickAvailable = true;
+                    return;
+                }
             }
         }
         ValueTip.SetActive(false);
@@ -336,9 +339,10 @@ public class DataShow : MonoBehaviour
     public void OnImageClick(){
         if(GlobalData.IsDataRefresh && _clickAvailable){
             Debug.Log("X : "+uiPos.x+", Y : "+uiPos.y+" "+blockWidth);
-            int col = (Mathf.FloorToInt(uiPos.x) - boardWidth) / blockWidth;
-            int row = (Mathf.FloorToInt(uiPos.y) - boardHeight) / blockHeight;
-            var clickPos = new Vector2Int(row,col);
+            int col = Mathf.FloorToInt(uiPos.x);
+            int row = Mathf.FloorToInt(uiPos.y);
+            // 画面上下左右都翻转过, 换回数据中的行列
+            var clickPos = new Vector2Int(GlobalData.Row - 1 - row, GlobalData.Col - 1 - col);
             int isContainIndex = -1;
             for (int i = 0; i < GlobalData.PlotPos.Count; i++)
             {

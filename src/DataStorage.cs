@@ -25,7 +25,7 @@ public class DataStorage : MonoBehaviour
     [SerializeField] private Transform TotalSettingsRoot;
 
     private FileStream _savingFile;
-    private bool _saving;
+    private volatile bool _saving;
     private bool _needRefreshButtonFromThread;
     private readonly GameObject[] _storageButtonBackgrounds = new GameObject[4];
 
@@ -200,6 +200,7 @@ public class DataStorage : MonoBehaviour
         {
             return;
         }
+        GlobalData.FileFullName = Path.Combine(SaveFolderPath.inputText.text, FileName.inputText.text + '.' + GlobalData.SaveType);
         if (!MainGUI.Instance.portConnectReady)
         {
             GlobalFunc.ShowNotification("错误", "请先连接设备, 并运行", 5);
@@ -235,8 +236,11 @@ public class DataStorage : MonoBehaviour
         {
             _saving = false;
             QueueToFile();
-            _savingFile?.Close();
-            _savingFile = null;
+            lock (valueQueue)
+            {
+                _savingFile?.Close();
+                _savingFile = null;
+            }
             GlobalFunc.ShowNotification("完成!", "请在打开的窗口中查看文件", 5);
             FolderBrowserHelper.OpenFolder(Path.GetDirectoryName(GlobalData.FileFullName));
         }

@@ -60,6 +60,8 @@ public static class FolderBrowserHelper
             // If the dialog is cancelled, pidlReturn is zero and nothing is written. The first NUL
             // is then at index 0, so an empty string is returned.
             SHGetPathFromIDList(pidlReturn, path);
+            Marshal.FreeCoTaskMem(pidlReturn);
+            Marshal.FreeCoTaskMem(pidlPtr);
             string selectedFolder = new string(path);
             // Cuts the fixed 2048-char buffer at the first NUL.
             selectedFolder = selectedFolder.Substring(0, selectedFolder.IndexOf('\0'));

@@ -114,6 +114,12 @@ public class PortConnect
         {
             while (true)
             {
+                // LastPackTime only advances when frames are counted, so three seconds without
+                // one raises ConnectedError.
+                if (GetTimeStamp(LastPackTime, DateTime.Now) > 3000)
+                {
+                    GlobalFunc.WriteAbortMessage((int)AbortInfo.ConnectedError);
+                }
                 // Waits until at least Row*Col bytes are buffered before looking for a frame.
                 if (GlobalData.portBuffer.GetDataCount() >= (GlobalData.Row * GlobalData.Col))
                 {
@@ -131,12 +137,8 @@ public class PortConnect
                         hexSaveDataSmall = BitConverter.ToString(ReDatas.Take(cnt).ToArray(), 0).Replace("-", string.Empty);
                     }
                     headStart = hexSaveDataSmall.IndexOf(GlobalData.ProtocolHead);
-                    // LastPackTime only advances when frames are counted, so three seconds without
-                    // one raises ConnectedError.
-                    if (GetTimeStamp(LastPackTime, DateTime.Now) > 3000)
-                    {
-                        GlobalFunc.WriteAbortMessage((int)AbortInfo.ConnectedError);
-                    }
+                    while (headStart % 2 == 1)
+                        headStart = hexSaveDataSmall.IndexOf(GlobalData.ProtocolHead, headStart + 1);
                     if (headStart >= 0)
                     {
                         int length = GlobalData.ProtocolHead.Length;
@@ -145,6 +147,8 @@ public class PortConnect
                         // "A55A", a first head at 0 and the next head at char 40, this gives 36.
                         // frameEnd is then 40 chars, which is 20 bytes.
                         headEnd = hexSaveDataSmall.Substring(headStart + length).IndexOf(GlobalData.ProtocolHead);
+                        while (headEnd % 2 == 1)
+                            headEnd = hexSaveDataSmall.Substring(headStart + length).IndexOf(GlobalData.ProtocolHead, headEnd + 1);
                         // A frame is handled only once the next frame's head has arrived.
                         if (headEnd > 0)
                         {
@@ -221,7 +225,7 @@ public class PortConnect
         //数据解析
         if (8 == GlobalData.ProtocolBitset)
         {
-            GlobalData.lastData = GlobalData.data;
+            Array.Copy(GlobalData.data, GlobalData.lastData, GlobalData.data.Length);
             for (int i = 0; i < (GlobalData.Col * GlobalData.Row); i++)//8bit解析
             {
                 GlobalData.data[i] = dataDecode[i];
@@ -230,7 +234,7 @@ public class PortConnect
         }
         else if (16 == GlobalData.ProtocolBitset)
         {
-            GlobalData.lastData = GlobalData.data;
+            Array.Copy(GlobalData.data, GlobalData.lastData, GlobalData.data.Length);
             for (int i = 0; i < (GlobalData.Col * GlobalData.Row); i++)//16bit解析
             {
                 // 16-bit cells are little-endian and divided by 10 with truncation. Bytes E8 03

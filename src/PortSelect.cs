@@ -8,6 +8,7 @@ using System.IO;
 using System.IO.Ports;
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Debug = UnityEngine.Debug;
 
@@ -99,9 +100,10 @@ public class PortSelect :MonoBehaviour
     {
         // A change is detected only by a different port count. An empty new list is ignored, and
         // swapping one device for another keeps the count the same.
-        if (portList.Length != updateListFull.Length && updateListFull.Length != 0)
+        string[] updateList = updateListFull;
+        if (portList.Length != updateList.Length && updateList.Length != 0)
         {
-            portListFull = (string[])updateListFull.Clone();
+            portListFull = (string[])updateList.Clone();
             PortDropdown.items.Clear();
             for (int i = 0; i < portListFull.Length; i++)
             {
@@ -110,9 +112,9 @@ public class PortSelect :MonoBehaviour
             PortDropdown.ChangeDropdownInfo(portListFull.Length - 1);
             PortDropdown.SetupDropdown();
             portList = GetPortInfo(false);
-            for (int i = 0; i < updateListFull.Length; i++)
+            for (int i = 0; i < updateList.Length; i++)
             {
-                Debug.Log("update list[" + i + "] : " + updateListFull[i]);
+                Debug.Log("update list[" + i + "] : " + updateList[i]);
             }
             for (int i = 0; i < portListFull.Length; i++)
             {
@@ -257,16 +259,19 @@ public class PortSelect :MonoBehaviour
                     string line = reader.ReadLine();
                     fullList.Add(line);
                 }
-                //更新串口列表
+                //更新串口列表, 每个端口一行, 顺序与端口列表相同; 没有信息的端口只显示端口名
                 for (int i = 0; i < str.Length; i++)
                 {
                     for (int j = 0; j < fullList.Count; j++)
                     {
-                        if (fullList[j].Contains(str[i]))
+                        if (Regex.IsMatch(fullList[j], Regex.Escape(str[i]) + @"\b"))
                         {
                             updateList.Add(fullList[j]);
+                            break;
                         }
                     }
+                    if (updateList.Count == i)
+                        updateList.Add(str[i]);
                 }
                 pc.WaitForExit();
                 pc.Close();

@@ -1,5 +1,5 @@
 // Stand-in for OpenCVForUnity: a thin adapter handing each call DataShow makes on to OpenCvSharp4.
-// Only 8-bit Mats are used, which get and put read and write byte by byte.
+// DataShow uses 8-bit Mats and 32-bit int ones, which get and put read and write value by value.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +10,7 @@ namespace OpenCVForUnity.CoreModule
 {
     public static class CvType
     {
-        public const int CV_8UC1 = 0;
+        public const int CV_8UC1 = 0, CV_32SC1 = 4;
     }
 
     public class Point
@@ -69,16 +69,24 @@ namespace OpenCVForUnity.CoreModule
         {
             var values = new double[Cv.Channels()];
             for (int i = 0; i < values.Length; i++)
-                values[i] = Marshal.ReadByte(Cv.Ptr(row, col), i);
+                values[i] = Cv.Depth() == CvType.CV_32SC1 ? Marshal.ReadInt32(Cv.Ptr(row, col), i * 4) : Marshal.ReadByte(Cv.Ptr(row, col), i);
             return values;
         }
 
-        // Writes the values one after another from (row, col) on, saturated to a byte.
+        // Writes the values one after another from (row, col) on, an int each or saturated to a byte.
         public void put(int row, int col, params double[] data)
         {
             for (int i = 0; i < data.Length; i++)
-                Marshal.WriteByte(Cv.Ptr(row, col), i, (byte)Math.Max(0, Math.Min(255, Math.Round(data[i]))));
+            {
+                if (Cv.Depth() == CvType.CV_32SC1)
+                    Marshal.WriteInt32(Cv.Ptr(row, col), i * 4, (int)Math.Round(data[i]));
+                else
+                    Marshal.WriteByte(Cv.Ptr(row, col), i, (byte)Math.Max(0, Math.Min(255, Math.Round(data[i]))));
+            }
         }
+
+        public Mat clone() => new Mat { Cv = Cv.Clone() };
+        public void convertTo(Mat m, int rtype) { Cv.ConvertTo(m.Cv, (OpenCvSharp.MatType)rtype); }
     }
 
     public class MatOfPoint

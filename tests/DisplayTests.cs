@@ -30,13 +30,13 @@ public class DisplayTests
         }
     }
 
-    // 2x2 cells: 140 (the max) at row 0, col 0, 70 elsewhere, shown in JET.
+    // 2x2 cells: 300 (above the max of 140 and a byte's range) at row 0, col 0, 70 elsewhere, shown in JET.
     private static Session ShowKnownData()
     {
         var session = new Session();
         session.Run("select ColorMapDropDown 0");
         GlobalData.Row = GlobalData.Col = 2;
-        GlobalData.data = new[] { 140, 70, 70, 70 };
+        GlobalData.data = new[] { 300, 70, 70, 70 };
         GlobalData.IsDataRefresh = true;
         session.Run("wait 0.2");
         return session;
@@ -98,18 +98,20 @@ public class DisplayTests
         using (var session = ShowKnownData())
         {
             GlobalData.PlotQueueCapacity = 5;
-            session.Run("mouse 545 495", "wait 0.1");
-            Assert.Matches(@"ValueTip: position \(-115, 115\).*\n\s+ValueText: ""\d+\.\d\dV""", session.Show());
+            // Row 0, col 0 of the data is shown bottom right: the tip gives its value and a click plots it.
+            session.Run("mouse 774 266", "wait 0.1");
+            Assert.Matches(@"ValueTip: position \(114, -114\).*\n\s+ValueText: ""3\.00V""", session.Show());
             session.Run("click Heatmap", "wait 0.5");
-            Assert.Contains("Point1 on, 5 points, last 1.4;", session.Show());
+            Assert.Contains("Point1 on, 5 points, last 3;", session.Show());
             session.Run("click Heatmap");
             Assert.Contains("Point1 off", session.Show());
             foreach (var cell in new[] { "545 495", "774 495", "545 266", "774 266" })
                 session.Run($"mouse {cell}", "wait 0.1", "click Heatmap");
             Assert.Matches("Point1 on.*Point2 on.*Point3 on", session.Show());
             Assert.Equal(3, GlobalData.PlotPos.Count);
-            session.Run("mouse 0 0", "wait 0.1");
+            session.Run("click Heatmap", "mouse 410 130", "wait 0.1", "click Heatmap"); // the border holds no cell
             Assert.Contains("ValueTip [hidden]", session.Show());
+            Assert.Equal(2, GlobalData.PlotPos.Count);
             GlobalData.IsDataRefresh = false;
             GlobalData.PlotQueueCapacity = 50;
         }

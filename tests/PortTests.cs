@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -14,11 +15,15 @@ public class PortTests
         using (var session = new Session())
         {
             Assert.Matches(first.Port + @" \(/dev/pts/\d+\)", session.Show());
-            using (var second = new Sensor(2, 2))
+            using (var second = new Sensor(2, 2, port: first.Port + "0")) // the first port's name is a prefix of it
             {
                 session.Run("wait 2.5");
-                Assert.Contains("系统设备发生了变动", session.Output);
-                Assert.Contains(second.Port, session.Show());
+                Assert.Single(Regex.Matches(session.Output, "系统设备发生了变动"));
+                var shown = session.Show();
+                Assert.Single(Regex.Matches(shown, Regex.Escape(first.Port) + " "));
+                Assert.Contains(second.Port, shown);
+                session.Run($"select PortDropdown {Array.IndexOf(SerialPort.GetPortNames(), second.Port)}");
+                Assert.EndsWith("Port Changed to: " + second.Port, session.Output.TrimEnd());
             }
         }
     }
@@ -138,7 +143,8 @@ public class PortTests
         GlobalData.ProtocolBitset = 8;
         GlobalData.HeadLen = 6;
         var decoded = new List<int[]>();
-        Action record = () => decoded.Add(GlobalData.data.Take(6).ToArray());
+        var previous = new List<int[]>();
+        Action record = () => { decoded.Add(GlobalData.data.Take(6).ToArray()); previous.Add(GlobalData.lastData.Take(6).ToArray()); };
         GlobalFunc.OnReceivedData += record;
         var buffer = GlobalData.portBuffer;
         buffer.Clear();
@@ -158,6 +164,7 @@ public class PortTests
             for (int i = 0; i < 100 && buffer.GetDataCount() > last.Length; i++)
                 Thread.Sleep(20);
             Assert.Equal(new[] { new[] { 1, 2, 3, 4, 5, 6 }, new[] { 13, 14, 15, 16, 17, 18 } }, decoded);
+            Assert.Equal(new[] { new int[6], new[] { 1, 2, 3, 4, 5, 6 } }, previous);
             // What is handled is released; the frame still waiting for the next head stays in place.
             Assert.Equal(last.Length, buffer.GetDataCount());
             var held = new byte[last.Length];

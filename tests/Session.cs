@@ -56,8 +56,9 @@ sealed class Sensor : IDisposable
     private readonly Process _process;
     public readonly string Port = "/dev/ttyUSB" + _next++;
 
-    public Sensor(int rows, int cols, string protocol = "8")
+    public Sensor(int rows, int cols, string protocol = "8", string port = null)
     {
+        Port = port ?? Port;
         _process = Process.Start(new ProcessStartInfo("python3", $"{Root}/stubs/sensor.py --port {Port} --rows {rows} --cols {cols} --protocol {protocol}")
         { UseShellExecute = false, RedirectStandardOutput = true });
         _process.StandardOutput.ReadLine();

@@ -36,7 +36,8 @@ public class StorageTests
         using (var session = new Session())
         {
             session.Connect(sensor, 2, 3);
-            session.Run($"type SaveFolderPath {folder}", "type FileName run", "toggle SN", "toggle PACKAGE_SIZE", "toggle MAX_VALUE",
+            // The folder comes after the name: the recording takes both as they stand.
+            session.Run("type FileName run", $"type SaveFolderPath {folder}", "toggle SN", "toggle PACKAGE_SIZE", "toggle MAX_VALUE",
                 "toggle MIN_VALUE", "toggle MAT", "click StorageButton", "wait 0.5");
             Assert.Contains("StorageButton: \"Stop\"", session.Show());
             session.Run("click StorageButton");
