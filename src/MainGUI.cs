@@ -111,7 +111,7 @@ public class MainGUI : MonoBehaviour
     
     private void AbortFromTheard()
     {
-        if (GlobalData.ThreadAbortMessage == 1)//thread data exceed buffer
+        if (GlobalData.ThreadAbortMessage == (int)AbortInfo.ResolutionEQError)//thread data exceed buffer
         {
             GlobalData.IsDataRefresh = false;
             portSelect.ResetPort();
@@ -119,7 +119,7 @@ public class MainGUI : MonoBehaviour
             GlobalFunc.ShowNotification("实际数据量小于输入参数", "核查传感器的实际点位数量\r\n并调整参数<行>与<列>的输入值", 5);
             GlobalFunc.ClearAbortMessage();
         }
-        else if (GlobalData.ThreadAbortMessage == 2)// no data received
+        else if (GlobalData.ThreadAbortMessage == (int)AbortInfo.ConnectedError)// no data received
         {
             GlobalData.IsDataRefresh = false;
             portSelect.ResetPort();
@@ -127,7 +127,7 @@ public class MainGUI : MonoBehaviour
             GlobalFunc.ShowNotification("没有检测到对应数据", "尝试调整<波特率>和<解析协议>\r\n\"460800 Hz\"以及\"8 Bit\"协议是最常见的设置", 5);
             GlobalFunc.ClearAbortMessage();
         }
-        else if (GlobalData.ThreadAbortMessage == 4)//thread data parse failed
+        else if (GlobalData.ThreadAbortMessage == (int)AbortInfo.NotReceiveError)//thread data parse failed
         {
             GlobalData.IsDataRefresh = false;
             portSelect.ResetPort();
@@ -135,7 +135,7 @@ public class MainGUI : MonoBehaviour
             GlobalFunc.ShowNotification("错误", "解析数据出现了异常, 请尝试重新连接后再启动", 5);
             GlobalFunc.ClearAbortMessage();
         }
-        else if (GlobalData.ThreadAbortMessage == 3)//thread receive failed
+        else if (GlobalData.ThreadAbortMessage == (int)AbortInfo.ResolutionError)//thread receive failed
         {
             GlobalData.IsDataRefresh = false;
             portSelect.ResetPort();
