@@ -127,7 +127,7 @@ public class MainGUI : MonoBehaviour
             GlobalFunc.ShowNotification("没有检测到对应数据", "尝试调整<波特率>和<解析协议>\r\n\"460800 Hz\"以及\"8 Bit\"协议是最常见的设置", 5);
             GlobalFunc.ClearAbortMessage();
         }
-        else if (GlobalData.ThreadAbortMessage == (int)AbortInfo.NotReceiveError)//thread data parse failed
+        else if (GlobalData.ThreadAbortMessage == (int)AbortInfo.ResolutionError)//thread data parse failed
         {
             GlobalData.IsDataRefresh = false;
             portSelect.ResetPort();
@@ -135,7 +135,7 @@ public class MainGUI : MonoBehaviour
             GlobalFunc.ShowNotification("错误", "解析数据出现了异常, 请尝试重新连接后再启动", 5);
             GlobalFunc.ClearAbortMessage();
         }
-        else if (GlobalData.ThreadAbortMessage == (int)AbortInfo.ResolutionError)//thread receive failed
+        else if (GlobalData.ThreadAbortMessage == (int)AbortInfo.NotReceiveError)//thread receive failed
         {
             GlobalData.IsDataRefresh = false;
             portSelect.ResetPort();

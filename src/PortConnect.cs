@@ -96,7 +96,7 @@ public class PortConnect
                     // reported.
                     if (ex.GetType() != typeof(ThreadAbortException) && ex.GetType() != typeof(System.IO.IOException))
                     {
-                        GlobalFunc.WriteAbortMessage((int)AbortInfo.ResolutionError);
+                        GlobalFunc.WriteAbortMessage((int)AbortInfo.NotReceiveError);
                         Debug.Log("出了些错误：" + ex.Message);
                     }
                 }
@@ -184,11 +184,11 @@ public class PortConnect
         }
         catch (Exception ex)
         {
-            // Any exception ends this thread. NotReceiveError is reported only while the connected
+            // Any exception ends this thread. ResolutionError is reported only while the connected
             // flag is still set.
             Debug.LogException(ex);
             if (GlobalData.IsDataRefresh)
-                GlobalFunc.WriteAbortMessage((int)AbortInfo.NotReceiveError);
+                GlobalFunc.WriteAbortMessage((int)AbortInfo.ResolutionError);
         }
     }
 

@@ -207,7 +207,7 @@ public class PortSelect :MonoBehaviour
         else
         {
             // Cleared before ClosePort so the aborted analysis thread does not report
-            // NotReceiveError.
+            // ResolutionError.
             GlobalData.IsDataRefresh = false;
             Pc.ClosePort();
             ConnectButton.SetIcon(StartIcon);
