@@ -129,12 +129,12 @@ public class PortConnect
                         GlobalData.portBuffer.ReadBuffer(ReDatas, 0, ReDatas.Length);
                         // Removing the dashes leaves two hex characters per byte, so a string
                         // index divided by 2 gives a byte index.
-                        hexSaveDataSmall = BitConverter.ToString(ReDatas.Take(ReDatas.Length).ToArray(), 0).Replace("-", string.Empty);
+                        hexSaveDataSmall = BitConverter.ToString(ReDatas, 0).Replace("-", string.Empty);
                     }
                     else
                     {
                         GlobalData.portBuffer.ReadBuffer(ReDatas, 0, cnt);
-                        hexSaveDataSmall = BitConverter.ToString(ReDatas.Take(cnt).ToArray(), 0).Replace("-", string.Empty);
+                        hexSaveDataSmall = BitConverter.ToString(ReDatas, 0, cnt).Replace("-", string.Empty);
                     }
                     headStart = hexSaveDataSmall.IndexOf(GlobalData.ProtocolHead);
                     while (headStart % 2 == 1)
@@ -275,8 +275,7 @@ public class PortConnect
         realSum[1] = (byte)((sum >> 8) & 0xFF);
 
 
-        bool flag = realSum.SequenceEqual(exSum);
-        return flag;
+        return realSum.SequenceEqual(exSum);
     }
 
     //计算时间
