@@ -39,7 +39,7 @@ public class DataStorage : MonoBehaviour
 
     void Awake()
     {
-        GlobalFunc.OnReceivedData += PortSelect_OnReceivedData;
+        GlobalFunc.OnReceivedData += GlobalFunc_OnReceivedData;
     }
 
     private void Start()
@@ -263,7 +263,7 @@ public class DataStorage : MonoBehaviour
         return true;
     }
 
-    private void PortSelect_OnReceivedData()
+    private void GlobalFunc_OnReceivedData()
     {
         if (!_saving)
             return;
